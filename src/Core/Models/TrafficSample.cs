@@ -1,0 +1,3 @@
+namespace FreeWiFiHotspot.Core.Models;
+
+public sealed record TrafficSample(string AdapterName, double DownloadBytesPerSecond, double UploadBytesPerSecond);
