@@ -6,6 +6,7 @@ namespace FreeWiFiHotspot.Core.Models;
 public enum HotspotSupportLevel
 {
     Supported,
+    NoWiFiAdapter,
     NoInternetSource,
     DisabledByGroupPolicy,
     DisabledByHardware,
