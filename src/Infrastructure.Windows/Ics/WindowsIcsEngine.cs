@@ -69,8 +69,8 @@ public sealed class WindowsIcsEngine : IIcsEngine
             var publicConnection = shared.FirstOrDefault(connection => (int)connection.Configuration.SharingConnectionType == PublicSharing);
             var privateConnection = shared.FirstOrDefault(connection => (int)connection.Configuration.SharingConnectionType == PrivateSharing);
             var managed = _managedPair is { } pair && publicConnection?.Id == pair.Public && privateConnection?.Id == pair.Private;
-            return new IcsState(shared.Length > 0, managed, publicConnection?.Name, privateConnection?.Name, null);
-        }, reason => new IcsState(false, false, null, null, reason), cancellationToken);
+            return new IcsState(shared.Length > 0, managed, publicConnection?.Name ?? string.Empty, privateConnection?.Name ?? string.Empty, null);
+        }, reason => new IcsState(false, false, string.Empty, string.Empty, reason), cancellationToken);
     }
 
     private static OperationResult Failed(string reason) => OperationResult.Failure("IcsFailed", reason);
