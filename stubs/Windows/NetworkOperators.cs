@@ -14,11 +14,7 @@ public enum TetheringCapability
     Enabled,
     DisabledByGroupPolicy,
     DisabledByHardwareLimitation,
-    DisabledByOperator,
-    DisabledBySku,
-    DisabledByRequiredAppNotInstalled,
-    DisabledDueToUnknownCause,
-    DisabledBySystemCapability
+    DisabledByOperator
 }
 
 public enum TetheringOperationalState
@@ -31,8 +27,7 @@ public enum TetheringOperationalState
 
 public enum TetheringOperationStatus
 {
-    Success,
-    Unknown
+    Success
 }
 
 public enum TetheringWiFiBand
