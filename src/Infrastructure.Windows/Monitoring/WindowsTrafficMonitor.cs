@@ -19,10 +19,13 @@ public sealed class WindowsTrafficMonitor : ITrafficMonitor
     /// </summary>
     public Task<TrafficSample?> SampleAsync(Guid? sourceAdapterId = null, CancellationToken cancellationToken = default)
     {
-        var adapter = sourceAdapterId is not Guid adapterId
-            ? null
-            : NetworkInterface.GetAllNetworkInterfaces()
-                .FirstOrDefault(candidate => Guid.TryParse(candidate.Id, out var id) && id == adapterId);
+        if (sourceAdapterId is not Guid adapterId)
+        {
+            return Task.FromResult<TrafficSample?>(null);
+        }
+
+        var adapter = NetworkInterface.GetAllNetworkInterfaces()
+            .FirstOrDefault(candidate => Guid.TryParse(candidate.Id, out var id) && id == adapterId);
         if (adapter is null)
         {
             return Task.FromResult<TrafficSample?>(null);
@@ -33,7 +36,7 @@ public sealed class WindowsTrafficMonitor : ITrafficMonitor
         TrafficSample? sample = null;
         lock (_previous)
         {
-            if (_previous.TryGetValue(sourceAdapterId!.Value, out var previous) && now > previous.Timestamp)
+            if (_previous.TryGetValue(adapterId, out var previous) && now > previous.Timestamp)
             {
                 var seconds = (now - previous.Timestamp) / (double)Stopwatch.Frequency;
                 sample = new TrafficSample(
@@ -42,7 +45,7 @@ public sealed class WindowsTrafficMonitor : ITrafficMonitor
                     (statistics.BytesSent - previous.Sent) / seconds);
             }
 
-            _previous[sourceAdapterId.Value] = (now, statistics.BytesReceived, statistics.BytesSent);
+            _previous[adapterId] = (now, statistics.BytesReceived, statistics.BytesSent);
         }
 
         return Task.FromResult(sample);

@@ -31,15 +31,14 @@ internal sealed class Machine
     {
         NetworkInformation.SetConnectionProfiles(profiles);
         var discovery = new AdapterList(withWiFi);
-        Sources = new WindowsInternetSourceDetector(discovery);
-        Capabilities = new WindowsNetworkCapabilityEngine(discovery, Sources, Runtime);
-        Hotspot = new WindowsMobileHotspotEngine(Runtime);
-        Devices = new WindowsConnectedDeviceService(Runtime);
-        Diagnostics = new WindowsDiagnosticsEngine(discovery, Sources, Capabilities, new WindowsIcsEngine());
+        var sources = new WindowsInternetSourceDetector(discovery);
+        var runtime = new TetheringRuntimeContext();
+        Capabilities = new WindowsNetworkCapabilityEngine(discovery, sources, runtime);
+        Hotspot = new WindowsMobileHotspotEngine(runtime);
+        Devices = new WindowsConnectedDeviceService(runtime);
+        Diagnostics = new WindowsDiagnosticsEngine(discovery, sources, Capabilities, new WindowsIcsEngine());
     }
 
-    public TetheringRuntimeContext Runtime { get; } = new();
-    public IInternetSourceDetector Sources { get; }
     public INetworkCapabilityEngine Capabilities { get; }
     public IMobileHotspotEngine Hotspot { get; }
     public IConnectedDeviceService Devices { get; }
