@@ -148,20 +148,28 @@ public partial class App : Application
 
                     await FileAsync.WriteAllTextAsync(outputPath, SimpleJson.Serialize(report));
                     // Exit codes: 0 means a report was written with no blocking errors, 2 means a
-                    // report was written with blocking errors, and 1 means the file holds only an
-                    // error.
+                    // report was written with blocking errors, and 1 means the run failed and the
+                    // file, where it can be written, holds only an error.
                     exitCode = diagnostics.HasBlockingErrors ? 2 : 0;
                 }
                 catch (Exception exception)
                 {
+                    exitCode = 1;
                     // HResult is shown as unsigned hex; for example -2147467259 is written as
                     // "0x80004005".
-                    await FileAsync.WriteAllTextAsync(outputPath, SimpleJson.Serialize(new
+                    try
                     {
-                        Error = exception.Message,
-                        HResult = $"0x{unchecked((uint)exception.HResult):X8}"
-                    }));
-                    exitCode = 1;
+                        await FileAsync.WriteAllTextAsync(outputPath, SimpleJson.Serialize(new
+                        {
+                            Error = exception.Message,
+                            HResult = $"0x{unchecked((uint)exception.HResult):X8}"
+                        }));
+                    }
+                    catch (Exception)
+                    {
+                        // An output path that cannot be written fails this write too; the exit
+                        // code alone then reports the failure.
+                    }
                 }
             }
             finally

@@ -436,11 +436,9 @@ public sealed class MainViewModel : ObservableObject
         _autoStopCancellation?.Dispose();
         _recoveryService.RecoveryStatusChanged -= OnRecoveryStatusChanged;
         LocalizationService.Instance.CultureChanged -= OnCultureChanged;
-        await _recoveryService.DisposeAsync();
-        await _deviceRegistry.DisposeAsync();
 
-        // Awaiting the poll task before disposing the gate and token source keeps a tick that is
-        // still running from touching a disposed semaphore.
+        // Awaiting the poll task before disposing the services, the gate and the token source
+        // keeps a tick that is still running from touching a disposed registry or semaphore.
         if (_pollTask is not null)
         {
             try
@@ -451,6 +449,9 @@ public sealed class MainViewModel : ObservableObject
             {
             }
         }
+
+        await _recoveryService.DisposeAsync();
+        await _deviceRegistry.DisposeAsync();
 
         // These are disposed last, after every awaited task that uses them has finished.
         _refreshGate.Dispose();
@@ -480,18 +481,19 @@ public sealed class MainViewModel : ObservableObject
         try
         {
             // A failure to save settings is only a warning. The hotspot still starts with the
-            // in-memory configuration.
+            // in-memory configuration, and the warning stays in front of the start result.
+            string? saveWarning = null;
             try
             {
                 await _settingsStore.SaveAsync(configuration, _lifetimeCancellation.Token);
             }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
             {
-                ResultMessage = Format("SettingsSaveWarningFormat", exception.Message);
+                ResultMessage = saveWarning = Format("SettingsSaveWarningFormat", exception.Message);
             }
 
             var result = await _hotspotEngine.StartAsync(configuration, _lifetimeCancellation.Token);
-            ResultMessage = result.Message;
+            ResultMessage = saveWarning is null ? result.Message : $"{saveWarning} {result.Message}";
 
             // Recovery monitoring uses the configuration captured before the start. Later edits in
             // the UI do not change what recovery restores until the next start.
