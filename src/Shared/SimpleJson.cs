@@ -160,7 +160,8 @@ internal static class SimpleJson
     {
         // Case order matters. String must come before IEnumerable, IDictionary must come before
         // IEnumerable, and enums, Guid and the date and time types must come before the default
-        // branch; otherwise they would be written as arrays or as property bags.
+        // branch; otherwise they would be written as arrays or as property bags. A char must come
+        // before it too, or it would be written as a bare primitive without quotes.
         switch (value)
         {
             case null:
@@ -179,6 +180,10 @@ internal static class SimpleJson
                 // Enums are written as numbers, which GetEnum reads back through its numeric path.
                 builder.Append(Convert.ToInt64(enumeration, CultureInfo.InvariantCulture)
                     .ToString(CultureInfo.InvariantCulture));
+                break;
+
+            case char character:
+                WriteString(builder, character.ToString());
                 break;
 
             case Guid guid:
@@ -217,9 +222,12 @@ internal static class SimpleJson
                 if (value is double or float or decimal)
                 {
                     // "R" writes the shortest text that parses back to the same double; decimal
-                    // passes through double first.
-                    builder.Append(Convert.ToDouble(value, CultureInfo.InvariantCulture)
-                        .ToString("R", CultureInfo.InvariantCulture));
+                    // passes through double first. NaN and the infinities have no JSON form and
+                    // are written as null.
+                    var number = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                    builder.Append(double.IsNaN(number) || double.IsInfinity(number)
+                        ? "null"
+                        : number.ToString("R", CultureInfo.InvariantCulture));
                 }
                 else if (value is IConvertible convertible && value.GetType().IsPrimitive)
                 {
