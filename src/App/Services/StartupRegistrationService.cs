@@ -40,10 +40,9 @@ public sealed class StartupRegistrationService
     {
         var processPath = Process.GetCurrentProcess().MainModule?.FileName
             ?? throw new InvalidOperationException("Windows did not report the current executable path.");
-        var fullPath = processPath;
         // A packaged install under WindowsApps is started through its package family name with the
         // App entry id, and that command carries no --windows-startup flag.
-        if (fullPath.IndexOf(@"\WindowsApps\", StringComparison.OrdinalIgnoreCase) >= 0)
+        if (processPath.IndexOf(@"\WindowsApps\", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             try
             {
@@ -55,6 +54,6 @@ public sealed class StartupRegistrationService
             }
         }
         // The quotes keep paths with spaces intact.
-        return $"\"{fullPath}\" --windows-startup";
+        return $"\"{processPath}\" --windows-startup";
     }
 }

@@ -12,7 +12,6 @@ using FreeWiFiHotspot.Core.Abstractions;
 using FreeWiFiHotspot.Core.Intelligence;
 using FreeWiFiHotspot.Core.Models;
 using FreeWiFiHotspot.Core.Qr;
-using System.Globalization;
 using System.Linq;
 using System.Windows.Media.Imaging;
 
@@ -562,9 +561,7 @@ public sealed class MainViewModel : ObservableObject
 
         try
         {
-            var adapters = await _adapterDiscovery
-                .DiscoverAsync(_lifetimeCancellation.Token)
-                ;
+            var adapters = await _adapterDiscovery.DiscoverAsync(_lifetimeCancellation.Token);
             Replace(Adapters, adapters);
 
             // The id is captured before Sources is replaced, because clearing the collection may
