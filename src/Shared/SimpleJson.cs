@@ -244,7 +244,6 @@ internal static class SimpleJson
                             property.Name,
                             property.GetValue(value)));
                     WriteObject(builder, properties, depth);
-                    break;
                 }
 
                 break;

@@ -44,8 +44,8 @@ public sealed class AppSettingsStore
     {
         try
         {
-            if (!System.IO.File.Exists(_settingsPath)) return CreateDefault();
-            var values = SimpleJson.ParseObject(await System.FileAsync.ReadAllTextAsync(_settingsPath, cancellationToken).ConfigureAwait(false));
+            if (!File.Exists(_settingsPath)) return CreateDefault();
+            var values = SimpleJson.ParseObject(await FileAsync.ReadAllTextAsync(_settingsPath, cancellationToken).ConfigureAwait(false));
             var defaults = CreateDefault();
             var stored = new StoredSettings(
                 SimpleJson.GetString(values, "Ssid") ?? defaults.Ssid,
@@ -85,7 +85,7 @@ public sealed class AppSettingsStore
         var protectedPassword = ProtectedData.Protect(Encoding.UTF8.GetBytes(configuration.Password), Entropy, DataProtectionScope.CurrentUser);
         var stored = new StoredSettings(configuration.Ssid, Convert.ToBase64String(protectedPassword), configuration.Band, configuration.Authentication, configuration.SourceAdapterId, configuration.AutoRecoveryEnabled, configuration.StartWithWindows, configuration.StartHotspotOnLaunch, configuration.AutoStopMinutes);
         var json = SimpleJson.Serialize(stored);
-        await System.FileAsync.WriteAllTextAsync(_settingsPath, json, cancellationToken).ConfigureAwait(false);
+        await FileAsync.WriteAllTextAsync(_settingsPath, json, cancellationToken).ConfigureAwait(false);
     }
 
     private static HotspotConfiguration CreateDefault()

@@ -142,14 +142,14 @@ public sealed class DeviceRegistryStore
         if (_entries is not null) return;
         try
         {
-            if (!System.IO.File.Exists(_path))
+            if (!File.Exists(_path))
             {
                 // Keys are normalised MACs compared case-insensitively, matching the lookups in
                 // ObserveAsync and SetBlockedAsync.
                 _entries = new Dictionary<string, DeviceHistoryEntry>(StringComparer.OrdinalIgnoreCase);
                 return;
             }
-            var json = await System.FileAsync.ReadAllTextAsync(_path, cancellationToken).ConfigureAwait(false);
+            var json = await FileAsync.ReadAllTextAsync(_path, cancellationToken).ConfigureAwait(false);
             var now = DateTimeOffset.Now;
             _entries = new Dictionary<string, DeviceHistoryEntry>(StringComparer.OrdinalIgnoreCase);
             foreach (var values in SimpleJson.ParseArrayOfObjects(json))
@@ -187,8 +187,8 @@ public sealed class DeviceRegistryStore
         // has been fully written.
         var temporaryPath = _path + ".tmp";
         var json = SimpleJson.Serialize(_entries!.Values.OrderByDescending(entry => entry.LastSeenAt).ToArray());
-        await System.FileAsync.WriteAllTextAsync(temporaryPath, json, cancellationToken).ConfigureAwait(false);
-        System.FileAsync.MoveOverwrite(temporaryPath, _path);
+        await FileAsync.WriteAllTextAsync(temporaryPath, json, cancellationToken).ConfigureAwait(false);
+        FileAsync.MoveOverwrite(temporaryPath, _path);
         _dirty = false;
         _lastPersistedAt = DateTimeOffset.Now;
     }
